@@ -1,0 +1,3 @@
+namespace Plugin.Sdk.Attributes {
+    public class PrecreationAttribute : System.Attribute { }
+}

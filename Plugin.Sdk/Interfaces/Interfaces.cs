@@ -1,0 +1,5 @@
+namespace Plugin.Sdk.Interfaces {
+    public interface IWorker { }
+
+    public interface IGeneralConstantsService { }
+}
