@@ -95,7 +95,7 @@ namespace Plugin.App.Workers {
 
             notificationService.DeliveryOrderChanged
                 .Where(q => q.EventType == EntityEventType.Created)
-                .Throttle(TimeSpan.FromSeconds(30), Scheduler.CurrentThread)
+                .Delay(TimeSpan.FromSeconds(30), Scheduler.CurrentThread)
                 .Subscribe(CreateDeliveryOrder).DisposeWith(_disposable);
 
             notificationService.BeforeDeleteOrder
@@ -218,7 +218,7 @@ namespace Plugin.App.Workers {
             var deleteOrders = new List<Guid>();
 
             if (_deletedOrders.Any()) {
-                foreach (var orderId in _deletedOrders) {
+                foreach (var orderId in _deletedOrders.ToList()) {
                     var order = _operationService.GetDeliveryOrderById(orderId);
 
                     if (!string.IsNullOrEmpty(order.CancelComment)) {
@@ -232,9 +232,8 @@ namespace Plugin.App.Workers {
                             if (_client.CancelOrder(getOrder.MasterDeliveryId, CancelCode.Others, order.CancelComment)) {
                                 _masterDeliveryOrders.Remove(getOrder);
                                 Observable.Start(() => { RemoveInformation(getOrder.IikoDeliveryOrderId); });
+                                deleteOrders.Add(orderId);
                             }
-
-                            deleteOrders.Add(orderId);
                         }
                         catch (Exception ex) {
                             _logger?.Error(ex, "{0}", ex.Message);

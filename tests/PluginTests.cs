@@ -65,13 +65,13 @@ namespace Plugin.App.Tests {
             Assert.Contains("Неверный токен", Assert.ThrowsAny<Exception>(() => Client("wrong").GetOrder(Guid.Empty)).Message);
         }
 
-        // Linked orders are there before the start, as after a restart; their statuses are acted on at the one-minute
-        // check. Each new order is taken 30 s after it is created, on the creating thread.
+        // Linked orders are there before the start, as after a restart. The settings name a wrong server until the
+        // first one-minute check is over; the second one acts. Each new order is taken 30 s after it is created.
         [Fact]
         public void StartedPluginFollowsLinkedOrdersAndSendsNewOnesOnTheSavedSettings() {
             using var second = new MasterDeliveryService(18471, "second");
-            var placeId = second.AddPlace(_host.DepartmentId);
-            Service().Save(new MasterDeliveryConfig { Server = Server, Token = "token", DeliverySources = { "Сайт" } });
+            var placeId = _service.AddPlace(_host.DepartmentId);
+            Service().Save(new MasterDeliveryConfig { Server = "http://127.0.0.1:18471", Token = "second", DeliverySources = { "Сайт" } });
 
             DeliveryOrder Linked(StatusOrder status, string? reason = null) {
                 var order = NewOrder("Сайт");
@@ -98,17 +98,17 @@ namespace Plugin.App.Tests {
             Assert.True(_host.Buttons.ContainsKey("Master Delivery"));
 
             var (noPlace, otherSource, sent) = (NewOrder("сайт"), NewOrder("Телефон"), NewOrder("Телефон"));
+            using var timer = new Timer(_ => _host.CreateDeliveryOrder(otherSource), null, 1000, -1);
             _host.CreateDeliveryOrder(noPlace);
             _host.DeleteOrder(deleted, "Отказ", _host.Users[1]);
-            _host.CreateDeliveryOrder(otherSource);
-            var unlinked = new[] { cancelled, paidCancelled, deleted };
-            WaitFor(() => onTheWay.Courier != null && accepted.Items[0].PrintTime != null && unlinked.All(q => q.ExternalData.Count == 0));
+            Thread.Sleep(45000);
 
             var viewModel = Sdk.Wpf.PluginContext.Container.Resolve<MasterDeliveryConfigurationViewModel>();
-            (viewModel.Server, viewModel.Token, viewModel.DeliverySources) = ("http://127.0.0.1:18471", "second", "Телефон");
+            (viewModel.Server, viewModel.Token, viewModel.DeliverySources) = (Server, "token", "Телефон");
             viewModel.Save();
             _host.CreateDeliveryOrder(sent);
-            WaitFor(() => sent.ExternalData.Count > 0);
+            var unlinked = new[] { cancelled, paidCancelled, deleted };
+            WaitFor(() => onTheWay.Courier != null && accepted.Items[0].PrintTime != null && unlinked.All(q => q.ExternalData.Count == 0));
             plugin.Dispose();
 
             Assert.Equal(("На заказ назначен курьер Иван, тел: +7900", true, true),
@@ -123,7 +123,7 @@ namespace Plugin.App.Tests {
             Assert.StartsWith("Не удалось получить ID ресторана в Master Delivery", noPlace.ProblemComment);
             Assert.False(otherSource.IsProblem);
             var link = sent.ExternalData["MasterDelivery"].GetObjectFromJson<MasterDeliveryOrder>();
-            var order = second.GetOrders().Single();
+            var order = _service.GetOrders().Last();
             Assert.Equal((order.Id, sent.Id, placeId, 990m), (link.MasterDeliveryId, link.IikoDeliveryOrderId, order.PlaceId, order.Sum));
             Assert.Empty(_host.Buttons);
         }
