@@ -223,15 +223,15 @@ namespace Plugin.App.Workers {
 
                     if (!string.IsNullOrEmpty(order.CancelComment)) {
                         try {
-                            var getOrder = _masterDeliveryOrders.FirstOrDefault(q =>
+                            var orderInfo = _masterDeliveryOrders.FirstOrDefault(q =>
                                 q.IikoDeliveryOrderId.Equals(order.Id))
                                            ?? throw new
                                                ArgumentException(
                                                    $"Удаляемый заказ №{order.Number} не был найден в списке обрабатываемых службой заказах");
 
-                            if (_client.CancelOrder(getOrder.MasterDeliveryId, CancelCode.Others, order.CancelComment)) {
-                                _masterDeliveryOrders.Remove(getOrder);
-                                Observable.Start(() => { RemoveInformation(getOrder.IikoDeliveryOrderId); });
+                            if (_client.CancelOrder(orderInfo.MasterDeliveryId, CancelCode.Others, order.CancelComment)) {
+                                _masterDeliveryOrders.Remove(orderInfo);
+                                Observable.Start(() => { RemoveInformation(orderInfo.IikoDeliveryOrderId); });
                                 deleteOrders.Add(orderId);
                             }
                         }
@@ -247,28 +247,28 @@ namespace Plugin.App.Workers {
 
         private void CheckOrder() {
             if (_masterDeliveryOrders.Count > 0) {
-                foreach (var orderItem in _masterDeliveryOrders.ToList()) {
+                foreach (var orderInfo in _masterDeliveryOrders.ToList()) {
                     try {
-                        var status = _client.CheckOrderStatus(orderItem.MasterDeliveryId)
+                        var status = _client.CheckOrderStatus(orderInfo.MasterDeliveryId)
                                      ?? throw new
                                          ArgumentException(
                                              $"Не удалось получить статус для заказа от службы МД:\r\r" +
-                                             $"Iiko - {orderItem.IikoDeliveryOrderId}\r\nMaster Delivery - {orderItem.MasterDeliveryId}"
+                                             $"Iiko - {orderInfo.IikoDeliveryOrderId}\r\nMaster Delivery - {orderInfo.MasterDeliveryId}"
                                          );
 
-                        if (orderItem.MasterDeliveryStatus == status) continue;
+                        if (orderInfo.MasterDeliveryStatus == status) continue;
 
-                        var iikoOrder = _operationService.GetDeliveryOrderById(orderItem.IikoDeliveryOrderId)
+                        var iikoOrder = _operationService.GetDeliveryOrderById(orderInfo.IikoDeliveryOrderId)
                                         ?? throw new
                                             ArgumentException(
-                                                $"Не удалось найти в системе закза с id - {orderItem.IikoDeliveryOrderId}"
+                                                $"Не удалось найти в системе закза с id - {orderInfo.IikoDeliveryOrderId}"
                                             );
 
                         if (_statusOrderHandlers.TryGetValue(status, out var statusHandler)) {
-                            statusHandler(orderItem, iikoOrder);
+                            statusHandler(orderInfo, iikoOrder);
                         }
 
-                        orderItem.MasterDeliveryStatus = status;
+                        orderInfo.MasterDeliveryStatus = status;
                     }
                     catch (Exception ex) {
                         _logger?.Error(ex, ex.Message);
