@@ -145,26 +145,26 @@ namespace Plugin.App.Workers {
         }
 
         private void PaymentError(MasterDeliveryOrder orderInfo, IDeliveryOrder order) {
-            var requestOrder = _client.GetOrder(orderInfo.MasterDeliveryId);
+            var responseOrder = _client.GetOrder(orderInfo.MasterDeliveryId);
 
-            OrderMarkProblem(requestOrder.CancelReason, order);
+            OrderMarkProblem(responseOrder.CancelReason, order);
 
             _logger?.Information("Заказ {0} был помечен проблемным из-за проблем с оплатой", order.Number);
         }
 
         private void ProblemOrder(MasterDeliveryOrder orderInfo, IDeliveryOrder order) {
-            var requestOrder = _client.GetOrder(orderInfo.MasterDeliveryId);
+            var responseOrder = _client.GetOrder(orderInfo.MasterDeliveryId);
 
-            OrderMarkProblem(requestOrder.CancelReason, order);
+            OrderMarkProblem(responseOrder.CancelReason, order);
         }
 
         private void OrderCanceled(MasterDeliveryOrder orderInfo, IDeliveryOrder order) {
-            ResponseOrderEntity? requestOrder = null;
+            ResponseOrderEntity? responseOrder = null;
             try {
-                requestOrder = _client.GetOrder(orderInfo.MasterDeliveryId);
+                responseOrder = _client.GetOrder(orderInfo.MasterDeliveryId);
 
                 if (order.Payments.Any(q => q.Status == PaymentStatus.Processed)) {
-                    OrderMarkProblem("ЗАКАЗ ОТМЕНЕН: " + requestOrder.CancelReason, order);
+                    OrderMarkProblem("ЗАКАЗ ОТМЕНЕН: " + responseOrder.CancelReason, order);
                 }
                 else {
                     var printedOrderItems = order.Items.Where(q => q.PrintTime.HasValue && !q.Deleted).ToList();
@@ -177,7 +177,7 @@ namespace Plugin.App.Workers {
                         );
 
                         editSession.DeletePrintedOrderItems(
-                            requestOrder.CancelReason,
+                            responseOrder.CancelReason,
                             WriteoffOptions.WithoutWriteoff(removeType),
                             order, printedOrderItems
                         );
@@ -188,15 +188,15 @@ namespace Plugin.App.Workers {
                     }
 
                     _operationService.CancelNewDelivery(_credentials, order,
-                        _operationService.GetCancelCause(_cache), requestOrder.CancelReason);
+                        _operationService.GetCancelCause(_cache), responseOrder.CancelReason);
                 }
 
-                _logger?.Information("Заказ {0} был отменен - {1}", order.Number, requestOrder.CancelReason);
+                _logger?.Information("Заказ {0} был отменен - {1}", order.Number, responseOrder.CancelReason);
             }
             catch (Exception ex) {
                 _logger?.Error(ex, "При отмене заказа №{0} произошел сбой: {1}", order.Number, ex.Message);
 
-                OrderMarkProblem(requestOrder?.CancelReason ?? "Необходимо отменить заказ вручную", order);
+                OrderMarkProblem(responseOrder?.CancelReason ?? "Необходимо отменить заказ вручную", order);
             }
 
             Observable.Start(() => { RemoveInformation(orderInfo.IikoDeliveryOrderId); });
