@@ -54,7 +54,7 @@ namespace Plugin.App.Workers {
         private readonly ICredentials _credentials;
         private readonly IAppCache _cache;
 
-        private List<string>? _deliverySource;
+        private List<string>? _deliverySources;
 
         private readonly Dictionary<StatusOrder, StatusOrderHandler> _statusOrderHandlers;
 
@@ -78,10 +78,10 @@ namespace Plugin.App.Workers {
                         new NamedParameter("configuration", conf)
                     );
 
-                    _deliverySource = conf.DeliverySources ?? new List<string>();
+                    _deliverySources = conf.DeliverySources ?? new List<string>();
                 }).DisposeWith(_disposable);
 
-            _deliverySource = configurationService.Get().DeliverySources;
+            _deliverySources = configurationService.Get().DeliverySources;
 
             _statusOrderHandlers = new Dictionary<StatusOrder, StatusOrderHandler> {
                 { StatusOrder.CourierAccepted, CourierAccepted },
@@ -317,7 +317,7 @@ namespace Plugin.App.Workers {
 
                 _logger.Information($"На терминале был создан заказ №{order.Number} от доставки {order.OriginName}");
 
-                if (_deliverySource != null && _deliverySource.Any() && !_deliverySource.Contains(order.OriginName, StringComparer.CurrentCultureIgnoreCase)) {
+                if (_deliverySources != null && _deliverySources.Any() && !_deliverySources.Contains(order.OriginName, StringComparer.CurrentCultureIgnoreCase)) {
                     return;
                 }
 
