@@ -323,12 +323,12 @@ namespace Plugin.App.Workers {
 
                 var mdOrderEntity = order.ToMDOrder();
 
-                var resp = _client.GetPlaceId(_operationService.GetDepartmentId());
+                var placeId = _client.GetPlaceId(_operationService.GetDepartmentId());
 
-                if (!resp.HasValue)
+                if (!placeId.HasValue)
                     throw new ArgumentNullException(nameof(mdOrderEntity.PlaceId),
                         "Не удалось получить ID ресторана в Master Delivery");
-                mdOrderEntity.PlaceId = resp.Value;
+                mdOrderEntity.PlaceId = placeId.Value;
 
 
                 Guid newOrderId = _client.CreateOrder(mdOrderEntity)
